@@ -46,9 +46,8 @@ namespace FeatureDetectors {
             position = new Point((int)Math.Round(location.X), (int)Math.Round(location.Y));
             magnitude = feature.Point.size;
             descriptor = feature.Descriptor;
-            // Maps degrees to multiples of pi over 360, so 360 degrees gives pi and 180 gives
-            // pi/2.
-            direction = feature.Point.dir / 360d * Math.PI;
+            // Degrees to radians, so 360 degrees gives 2 pi and 180 gives pi.
+            direction = feature.Point.dir / 180d * Math.PI;
         }
 
         /// <summary>

@@ -353,12 +353,13 @@ namespace FeatureDetectors
         }
 
         /// <summary>
-        /// One raster pass labels connected pixels. Label 0 means unassigned, so the first edge
-        /// created gets index 0 and its pixels look unvisited to later checks.
+        /// One raster pass labels connected pixels. Label 0 means unassigned, so index 0 is kept
+        /// empty and the first edge created gets index 1.
         /// </summary>
         public void BuildEdgeSegments(Image<Gray, byte> image)
         {
             edges = new List<List<KHANPoint>>();
+            edges.Add(null);
             pointIndexer = new int[image.Height, image.Width];
             activeEdges = new HashSet<int>();
 
