@@ -77,7 +77,7 @@ namespace FeatureDetectors {
         /// </summary>
         public Emgu.CV.Structure.MKeyPoint ToMKeyPoint() {
             return new MKeyPoint() {
-                Angle = (float)(direction * Math.PI),
+                Angle = (float)(direction * 180 / Math.PI),
                 Point = location,
                 Size = 1,
                 Octave = 1

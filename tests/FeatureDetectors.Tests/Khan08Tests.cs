@@ -18,6 +18,16 @@ namespace FeatureDetectors.Tests
             Feature[] features = Pictures.Load("KHAN08.dll").GetFeatures(image);
             Assert.NotEmpty(features);
             Assert.All(features, f => Assert.True(Pictures.OnOutline(image, f.location), f.ToString()));
+
+            // A bright corner whose border fades over ten pixels down and to the right still gives
+            // its edge.
+            Image<Gray, byte> corner = new Image<Gray, byte>(80, 80);
+            for (int r = 0; r < 80; r++)
+                for (int c = 0; c < 80; c++)
+                    corner.Data[r, c, 0] = (byte)Math.Min(200, Math.Max(0, 20 * (60 - r - c)));
+            CDetectorFunc khan = new CDetectorFunc();
+            khan.GetFeatures(corner);
+            Assert.Single(khan.activeEdges);
         }
 
         [Fact]
@@ -67,6 +77,11 @@ namespace FeatureDetectors.Tests
             // Both ends and one peak are too few extrema for the envelopes.
             Assert.Null(khan.GetPeaks(new float[] { 0, 1, 3, 2 }));
             Assert.Equal(4, khan.GetPeaks(new float[] { 0, 2, 0, 2, 0, 2 }).Length);
+            // Falling first, the signal starts at a maximum: maxima 0, 4, 8; minima 2, 6 between
+            // the padded ends.
+            float[][] peaks = khan.GetPeaks(new float[] { 3, 1, 0, 1, 3, 1, 0, 1, 3 });
+            Assert.Equal(new float[] { 3, 3, 3 }, peaks[1]);
+            Assert.Equal(new float[] { 0, 2, 6, 8 }, peaks[2]);
         }
 
         [Fact]

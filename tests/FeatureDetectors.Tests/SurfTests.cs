@@ -47,6 +47,16 @@ namespace FeatureDetectors.Tests
             Assert.All(features, f => Assert.Equal(64, f.descriptor.Length));
             Assert.NotEqual(features[0].descriptor, features[1].descriptor);
             detector.GenerateDestriptors(new Feature[0], BlobPicture());
+
+            // A vertical step seen a quarter turn round: the responses across it fall on the
+            // second axis, the |dv| sums.
+            Image<Gray, byte> step = new Image<Gray, byte>(40, 40);
+            for (int r = 0; r < 40; r++)
+                for (int c = 20; c < 40; c++)
+                    step.Data[r, c, 0] = 255;
+            Feature turned = new Feature { location = new System.Drawing.PointF(20, 20), direction = Math.PI / 2 };
+            detector.GenerateDestriptors(new[] { turned }, step);
+            Assert.True(Enumerable.Range(0, 16).Sum(i => turned.descriptor[4 * i + 3]) > 10 * Enumerable.Range(0, 16).Sum(i => turned.descriptor[4 * i + 2]));
         }
     }
 }

@@ -107,9 +107,9 @@ namespace FeatureDetectors
             Image<Gray, float> imageConv1 = image.Convolution(kernel1);
             Image<Gray, float> imageConv2 = image.Convolution(kernel2);
 
-            // Only the stronger of the two directional responses is kept as the weight for each
-            // pixel.
-            imageConv1 = imageConv1.Max(imageConv2);
+            // Only the stronger of the two directional responses, by size, is kept as the weight
+            // for each pixel.
+            imageConv1 = imageConv1.AbsDiff(new Gray(0)).Max(imageConv2.AbsDiff(new Gray(0)));
 
             float weightedSum = 0,
                   sum = 0;
@@ -708,7 +708,7 @@ namespace FeatureDetectors
 
             // Arrays 0 and 1 hold maxima, 2 and 3 minima, each padded with end points copying the
             // nearest value so the splines span the whole signal.
-            bool firstIsMax = extrema[0] > extrema[1];
+            bool firstIsMax = signal[extrema[0]] > signal[extrema[1]];
             var oddNumbers = extrema.Count % 2 != 0;
 
             //максимумы
@@ -718,7 +718,7 @@ namespace FeatureDetectors
 
             //минимумы
             int min;
-            if (firstIsMax && !oddNumbers) min = extrema.Count / 2 + 1 + 1;
+            if (firstIsMax && oddNumbers) min = extrema.Count / 2 + 1 + 1;
             else min = extrema.Count / 2 + 1;
 
             float[][] output = new float[4][];
