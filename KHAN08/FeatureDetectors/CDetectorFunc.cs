@@ -28,17 +28,17 @@ namespace FeatureDetectors
 
         public override string detectorName { get { return "KHAN08"; } }
 
-        CDetectorOptions f;
+        CDetectorOptions options_;
 
         public override CDetectorOptions options
         {
             get
             {
-                return f;
+                return options_;
             }
             protected set
             {
-                f = value;
+                options_ = value;
             }
         }
 
