@@ -103,8 +103,7 @@ namespace FeatureDetectors {
         public string GetHash() {
             System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
             byte[] bytHash = System.Text.Encoding.UTF8.GetBytes(this.ToString());
-            string strOutput = ByteArr.ByteArrayToString(md5.ComputeHash(bytHash));
-            return strOutput;
+            return ByteArr.ByteArrayToString(md5.ComputeHash(bytHash));
         }
 
         public override string ToString() {
@@ -145,8 +144,7 @@ namespace FeatureDetectors {
         public string GetHash() {
             System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
             byte[] bytHash = System.Text.Encoding.UTF8.GetBytes(this.ToString());
-            string strOutput = ByteArr.ByteArrayToString(md5.ComputeHash(bytHash));
-            return strOutput;
+            return ByteArr.ByteArrayToString(md5.ComputeHash(bytHash));
         }
 
         public override string ToString() {
@@ -296,8 +294,7 @@ namespace FeatureDetectors {
         }
 
         public virtual Feature[] GetFeatures(Image<Gray, byte> image) {
-            Feature[] detectedFeatures = null;
-            return detectedFeatures;
+            return null;
         }
 
         /// <summary>
@@ -397,7 +394,7 @@ namespace FeatureDetectors {
             }
             for (int i = 0; i < length; i++) {
                 // Normalising makes the weights add up to 1, so blurring keeps overall brightness.
-                kernel[i,0] /= (float)sum;
+                kernel[i,0] /= sum;
             }
             return new ConvolutionKernelF(kernel);
         }
@@ -421,7 +418,7 @@ namespace FeatureDetectors {
             }
             for (int x = 0; x < length; x++) {
                 for (int y = 0; y < length; y++) {
-                    kernel[x,y] /= (float)sum;
+                    kernel[x,y] /= sum;
                 }
             }
 

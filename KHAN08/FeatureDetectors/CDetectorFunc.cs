@@ -623,8 +623,7 @@ namespace FeatureDetectors
             float max = 0;
             foreach (var e in signal)
             {
-                float abs = (float)e;
-                max = Math.Max(max, Math.Abs(abs));
+                max = Math.Max(max, Math.Abs(e));
             }
 
             float[] t = h.ToArray(); //t = Y - h; поскольку h = Y, то t = h
@@ -884,8 +883,7 @@ namespace FeatureDetectors
             int N = d.Length;
             if (N < 2)
             {
-                float[] tmp = { d[0] / b[0] };
-                return tmp;
+                return new float[] { d[0] / b[0] };
             }
             c[0] /= b[0];
             d[0] /= b[0];
